@@ -120,7 +120,11 @@ namespace ESprawozdania.Integration
         /// <summary>
         /// Organizacja pozarządowa (o zasadach rachunkowości innych niż określone we właściwym załączniku Ustawy)
         /// </summary>
-        NonGovernmentalOrganizations
+        NonGovernmentalOrganizations,
+        /// <summary>
+        /// Emitent papierów wartościowych
+        /// </summary>
+        Emitent
     }
 
     /// <summary>
@@ -148,5 +152,9 @@ namespace ESprawozdania.Integration
         /// Sprawozdanie anulowane
         /// </summary>
         Cancelled,
+        /// <summary>
+        /// Sprawozdanie w trakcie podpisywania
+        /// </summary>
+        Signing,
     }
 }

@@ -36,15 +36,15 @@ namespace ESprawozdania.Wspolne.Konwertery
             {
                 switch (foo)
                 {
-                    case FinancialStatementType.ForFinancialUnit:
+                    case FinancialStatementType.LargeUnit:
                         return _jednostkaDuza;
-                    case FinancialStatementType.ForSmallFinancialUnit:
+                    case FinancialStatementType.SmallUnit:
                         return _jednostkaMala;
-                    case FinancialStatementType.ForMicroFinancialUnit:
+                    case FinancialStatementType.MicroUnit:
                         return _jednostkaMikro;
                     case FinancialStatementType.Consolidated:
                         return _skonsolidowane;
-                    case FinancialStatementType.NGO:
+                    case FinancialStatementType.NonGovernmentalOrganizations:
                         return _orgranizacjaPozarzadowa;
                     case FinancialStatementType.Emitent:
                         return _emitent;
@@ -67,15 +67,15 @@ namespace ESprawozdania.Wspolne.Konwertery
             switch (value as string)
             {
                 case _jednostkaDuza:
-                    return FinancialStatementType.ForFinancialUnit;
+                    return FinancialStatementType.LargeUnit;
                 case _jednostkaMala:
-                    return FinancialStatementType.ForSmallFinancialUnit;
+                    return FinancialStatementType.SmallUnit;
                 case _jednostkaMikro:
-                    return FinancialStatementType.ForMicroFinancialUnit;
+                    return FinancialStatementType.MicroUnit;
                 case _skonsolidowane:
                     return FinancialStatementType.Consolidated;
                 case _orgranizacjaPozarzadowa:
-                    return FinancialStatementType.NGO;
+                    return FinancialStatementType.NonGovernmentalOrganizations;
 
                 default:
                     return DependencyProperty.UnsetValue;

@@ -35,37 +35,37 @@ namespace ESprawozdania.Wspolne.Konwertery
             {
                 switch ((FinancialReportType) value)
                 {
-                    case FinancialReportType.Bilans:
+                    case FinancialReportType.BalanceSheet:
                     {
                         return _bilans;
                     }
 
-                    case FinancialReportType.RZiSKalkulacyjny:
+                    case FinancialReportType.IncomeStatementByFunction:
                     {
                         return _rZiSKalkulacyjny;
                     }
 
-                    case FinancialReportType.RZiSPorownawczy:
+                    case FinancialReportType.IncomeStatementComparative:
                     {
                         return _rZiSPorownawczy;
                     }
 
-                    case FinancialReportType.ZmianyWKapitale:
+                    case FinancialReportType.ChangesInEquity:
                     {
                         return _zestZmianWKapitale;
                     }
                     
-                    case FinancialReportType.RachunekPrzeplywowBezposredni:
+                    case FinancialReportType.CashFlowDirect:
                     {
                         return _rachunekPrzepBezposredni;
                     }
 
-                    case FinancialReportType.RachunekPrzeplywowPosredni:
+                    case FinancialReportType.CashFlowIndirect:
                     {
                         return _rachunekPrzepPosredni;
                     }
 
-                    case FinancialReportType.RZiS:
+                    case FinancialReportType.IncomeStatement:
                     {
                         return _rZiS;
                     }
@@ -95,37 +95,37 @@ namespace ESprawozdania.Wspolne.Konwertery
             {
                 case _bilans:
                 {
-                    return FinancialReportType.Bilans;
+                    return FinancialReportType.BalanceSheet;
                 }
 
                 case _rZiSKalkulacyjny:
                 {
-                    return FinancialReportType.RZiSKalkulacyjny;
+                    return FinancialReportType.IncomeStatementByFunction;
                 }
                     
                 case _rZiSPorownawczy:
                 {
-                    return FinancialReportType.RZiSPorownawczy;
+                    return FinancialReportType.IncomeStatementComparative;
                 }
 
                 case _zestZmianWKapitale:
                 {
-                    return FinancialReportType.ZmianyWKapitale;
+                    return FinancialReportType.ChangesInEquity;
                 }
                 
                 case _rachunekPrzepPosredni:
                 {
-                    return FinancialReportType.RachunekPrzeplywowPosredni;
+                    return FinancialReportType.CashFlowIndirect;
                 }
                 
                 case _rachunekPrzepBezposredni:
                 {
-                    return FinancialReportType.RachunekPrzeplywowBezposredni;
+                    return FinancialReportType.CashFlowDirect;
                 }
                 
                 case _rZiS:
                 {
-                    return FinancialReportType.RZiS;
+                    return FinancialReportType.IncomeStatement;
                 }
 
                 default:

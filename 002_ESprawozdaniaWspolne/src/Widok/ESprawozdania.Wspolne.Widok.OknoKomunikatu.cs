@@ -1,4 +1,3 @@
-using ESprawozdania.Wspolne.ViewModels;
 using System.Windows;
 using System.Windows.Threading;
 
