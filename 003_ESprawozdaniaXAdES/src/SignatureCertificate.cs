@@ -81,10 +81,10 @@ namespace ESprawozdania.XAdES
             if (nodeCert.Count > 0)
             {
                 XmlNode x = nodeCert.Item(0);
-                X509Certificate2 xCert = new X509Certificate2();
                 // Throws if the element text is not valid Base64.
                 byte[] x509Bytes = Convert.FromBase64String(x.InnerText);
-                xCert.Import(x509Bytes);
+                // Built by the constructor: Mono's X509Certificate2 is immutable, so Import throws there.
+                X509Certificate2 xCert = new X509Certificate2(x509Bytes);
 
                 subject = xCert.Subject;
                 issuer = xCert.Issuer;
