@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
 namespace RDPFileLib
 {
@@ -22,6 +23,18 @@ namespace RDPFileLib
         public byte[] RawData;
         [XmlElement(ElementName="FrN")]
         public string FriendlyName;
+
+        /// <summary>
+        /// The certificate with its friendly name; Mono cannot set one on Unix, so there it comes
+        /// without.
+        /// </summary>
+        internal X509Certificate2 ToCertificate()
+        {
+            var certificate = new X509Certificate2(RawData);
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+                certificate.FriendlyName = FriendlyName;
+            return certificate;
+        }
     }
     public class FileProperties
     {

@@ -1627,7 +1627,7 @@ namespace RDPFileLib
                 {
                     // Each entry's raw bytes are rebuilt into an X509Certificate2, and the
                     // friendly name is set from the entry.
-                    return ((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates.Select(cert => new X509Certificate2(cert.RawData) { FriendlyName = cert.FriendlyName }).ToArray();
+                    return ((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates.Select(cert => cert.ToCertificate()).ToArray();
                 }
             }
             finally
@@ -2529,7 +2529,7 @@ namespace RDPFileLib
                 var serializer = new XmlSerializer(typeof(ListOfCertificatesData));
                 using (StreamReader xmlStream = new StreamReader(tempFileOnServer))
                 {
-                    return ((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates.Select(cert => new X509Certificate2(cert.RawData) { FriendlyName = cert.FriendlyName }).ToArray();
+                    return ((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates.Select(cert => cert.ToCertificate()).ToArray();
                 }
             }
             finally

@@ -216,14 +216,6 @@ namespace RemoteDesktop
             }
         }
 
-        /// <summary>
-        /// Commands of the client's devices and services; the rest is not known here.
-        /// </summary>
-        private string AnswerDevices(string command, string data, List<byte[]> after)
-        {
-            return "error|" + Text("Nieznane polecenie: ", "Unknown command: ") + command;
-        }
-
         private string Text(string polishText, string englishText)
         {
             return polish ? polishText : englishText;
