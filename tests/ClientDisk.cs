@@ -39,4 +39,33 @@ namespace Tests
             return Directory.GetFiles(Local(@"C:\Temp"));
         }
     }
+
+    /// <summary>
+    /// What the RDPFile tests share: an RDPFile, a new folder on the client and one on the server.
+    /// </summary>
+    public abstract class RdpTestBase : IDisposable
+    {
+        protected readonly string folder = ClientDisk.NewFolder();
+        protected readonly RDPFileLib.RDPFile rdp = new RDPFileLib.RDPFile();
+        protected readonly string serwer = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rdp-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(serwer, true);
+        }
+
+        protected string NaKliencie(string nazwa, string tresc)
+        {
+            string sciezka = folder + "\\" + nazwa;
+            File.WriteAllText(ClientDisk.Local(sciezka), tresc);
+            return sciezka;
+        }
+
+        protected string NaSerwerze(byte[] tresc)
+        {
+            string plik = Path.Combine(serwer, Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllBytes(plik, tresc);
+            return plik;
+        }
+    }
 }

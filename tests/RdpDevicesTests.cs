@@ -10,14 +10,11 @@ using Xunit;
 
 namespace Tests
 {
-    public class RdpDevicesTests : IDisposable
+    public class RdpDevicesTests : RdpTestBase
     {
-        private readonly string folder = ClientDisk.NewFolder();
-        private readonly RDPFile rdp = new RDPFile();
         private readonly string certs = Path.Combine(ClientDisk.Root, "certs");
         private readonly X509Certificate2 jan = new X509Certificate2(Path.Combine(UserCertificates.Data, "signer.pfx"), UserCertificates.Password);
         private readonly X509Certificate2 techniczny = new X509Certificate2(Path.Combine(UserCertificates.Data, "nokey.cer"));
-        private readonly string serwer = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rdp-" + Guid.NewGuid().ToString("N"))).FullName;
 
         public RdpDevicesTests()
         {
@@ -27,23 +24,9 @@ namespace Tests
             File.WriteAllBytes(Path.Combine(certs, "Jan Kowalski.cer"), jan.RawData);
         }
 
-        public void Dispose()
-        {
-            Directory.Delete(serwer, true);
-        }
-
-        private string NaKliencie(string nazwa, string tresc)
-        {
-            string sciezka = folder + "\\" + nazwa;
-            File.WriteAllText(ClientDisk.Local(sciezka), tresc);
-            return sciezka;
-        }
-
         private string NaSerwerze(string tresc)
         {
-            string plik = Path.Combine(serwer, Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(plik, tresc);
-            return plik;
+            return NaSerwerze(Encoding.UTF8.GetBytes(tresc));
         }
 
         [Fact]
@@ -188,12 +171,13 @@ namespace Tests
         {
             rdp.SAFStorage("https://jpk.test/api", @"C:\JPK");
             rdp.SAFStorageSetProxyServerSettings("proxy", "8080");
+            rdp.SAFStorageSetProxyServerSettings("proxy", "port");
             int klient = ClientDisk.TempFiles().Length;
             int serwerTemp = Directory.GetFiles(Path.GetTempPath(), "*.res").Length;
 
             string jpk = NaKliencie("jpk.xml", "<JPK/>");
             string wynik = rdp.SAFStorageUploadFiles(new[] { jpk }, "JPK_V7M", "1", new byte[] { 1 });
-            Assert.StartsWith("Wysłano do https://jpk.test/api; numer referencyjny: ", wynik);
+            Assert.StartsWith("Wysłano (adres: https://jpk.test/api, proxy: proxy:8080); numer referencyjny: ", wynik);
             string numer = wynik.Split(' ').Last();
             Assert.Equal(32, numer.Length);
             Assert.Contains("Status 200", rdp.SAFStorageCheckStatus(numer));

@@ -11,30 +11,8 @@ using Xunit;
 
 namespace Tests
 {
-    public class RdpFileTests : IDisposable
+    public class RdpFileTests : RdpTestBase
     {
-        private readonly string folder = ClientDisk.NewFolder();
-        private readonly RDPFile rdp = new RDPFile();
-        private readonly string serwer = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rdp-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            Directory.Delete(serwer, true);
-        }
-
-        private string NaKliencie(string nazwa, string tresc)
-        {
-            string sciezka = folder + "\\" + nazwa;
-            File.WriteAllText(ClientDisk.Local(sciezka), tresc);
-            return sciezka;
-        }
-
-        private string NaSerwerze(byte[] tresc)
-        {
-            string plik = Path.Combine(serwer, Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(plik, tresc);
-            return plik;
-        }
 
         [Fact]
         public void TheChannelEchoesATestAndTheHandshakeGoesOncePerInstance()

@@ -33,7 +33,7 @@ namespace RemoteDesktop
 
         private readonly Dictionary<int, string> logins = new Dictionary<int, string>();
         private readonly Dictionary<string, string> uploads = new Dictionary<string, string>();
-        private string safAddress = "";
+        private readonly SortedDictionary<string, string> safSettings = new SortedDictionary<string, string>();
 
         /// <summary>
         /// The friendly name of each certificate: its file's name (Mono cannot set one on Unix).
@@ -180,16 +180,20 @@ namespace RemoteDesktop
                     return command + "ok|" + AddToStore(f[0], der);
 
                 case "safstorage":
-                    safAddress = f[0];
+                case "safstoragesetrequesturl":
+                    safSettings["adres"] = f[0];
                     return command + "ok";
 
-                case "safstoragesetrequesturl":
                 case "safstorageproxyuser":
-                case "safstoragesetremembercertificate":
+                    safSettings["użytkownik proxy"] = f[0];
                     return command + "ok";
 
                 case "safstorageproxyserversettings":
-                    int.Parse(f[1]);
+                    safSettings["proxy"] = f[0] + ":" + int.Parse(f[1]);
+                    return command + "ok";
+
+                case "safstoragesetremembercertificate":
+                    safSettings["zapamiętany certyfikat"] = data == "1" ? "tak" : "nie";
                     return command + "ok";
 
                 case "safstorageuploadfiles":
@@ -410,7 +414,7 @@ namespace RemoteDesktop
         {
             string reference = string.Concat(SHA256.Create().ComputeHash(content).Take(16).Select(b => b.ToString("x2")));
             uploads[reference] = what;
-            return Result("Wysłano do " + safAddress + "; numer referencyjny: " + reference);
+            return Result("Wysłano (" + string.Join(", ", safSettings.Select(x => x.Key + ": " + x.Value)) + "); numer referencyjny: " + reference);
         }
 
         /// <summary>
