@@ -1,8 +1,8 @@
 namespace RDPFileLib
 {
     /// <summary>
-    /// What RDPFile and the client plugin share: the commands sent over the channel and the size of
-    /// its chunks.
+    /// The commands RDPFile sends over the channel to the client plugin, and the size of the
+    /// channel's chunks.
     /// </summary>
     public static class RDPFileCommon
     {

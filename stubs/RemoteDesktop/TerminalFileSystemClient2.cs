@@ -93,7 +93,7 @@ namespace RemoteDesktop
             {
                 reply = Answer(text.Substring(0, bar), text.Substring(bar + 1), answers);
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is FormatException || e is KeyNotFoundException || e is IndexOutOfRangeException || e is InvalidOperationException || e is System.Security.Cryptography.CryptographicException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is FormatException || e is KeyNotFoundException || e is IndexOutOfRangeException || e is InvalidOperationException || e is System.Security.Cryptography.CryptographicException || e is System.Xml.XmlException)
             {
                 answers.Clear();
                 reply = "error|" + e.Message;
