@@ -16,7 +16,6 @@ namespace Tests
         static ClientDisk()
         {
             Environment.SetEnvironmentVariable(TerminalFileSystemClient2.RootVariable, Root);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Root, true);
         }
 
         public static string Local(string clientPath)

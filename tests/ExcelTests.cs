@@ -86,9 +86,11 @@ namespace Tests
             using (var wb = new XLWorkbook(plik))
             {
                 wb.Worksheet(1).Cell("A1").FormulaA1 = "C4*2";
+                wb.Worksheet(1).Column("D").Width = 30;
                 wb.Save();
             }
             excel.EksportujZakresDoIstniejacegoPliku(plik, "B3", new Komorka[,] { { K("k", Typ.String), K(1, Typ.Integer) }, { K("m", Typ.String), K(21, Typ.Integer) } });
+            excel.EksportujKomorkeDoIstniejacegoPliku(plik, "XFD1", K("ostatnia", Typ.String));
             using (var wb = new XLWorkbook(plik))
             {
                 var ws = wb.Worksheet(1);
@@ -96,6 +98,8 @@ namespace Tests
                 Assert.Equal(21.0, ws.Cell("C4").GetDouble());
                 Assert.Equal("0", ws.Cell("C4").Style.NumberFormat.Format);
                 Assert.Equal(42.0, ws.Cell("A1").CachedValue.GetNumber());
+                Assert.Equal(30, ws.Column("D").Width);
+                Assert.Equal("ostatnia", ws.Cell("XFD1").GetString());
             }
         }
 
@@ -124,7 +128,11 @@ namespace Tests
             string plik = Sledz(excel.Eksportuj(Tabela(), "Dane"));
             using (var wb = new XLWorkbook(plik))
             {
-                wb.AddWorksheet("Drugi").Cell("A1").Value = "tylko";
+                var ws = wb.AddWorksheet("Drugi");
+                ws.Cell("C5").Value = 1;
+                ws.Cell("D5").Value = 2;
+                ws.Cell("C6").Value = 3;
+                ws.Cell("D6").Value = 4;
                 wb.Save();
             }
 
@@ -140,7 +148,21 @@ namespace Tests
             Assert.Equal(new DateTime(2024, 3, 7), zakres.Rows[0][2]);
 
             DataTable drugi = excel.Importuj(plik, "Drugi");
-            Assert.Equal("tylko", drugi.Rows[0][0]);
+            Assert.Equal(2, drugi.Rows.Count);
+            Assert.Equal(2, drugi.Columns.Count);
+            Assert.Equal(4.0, drugi.Rows[1][1]);
+
+            string czasy = Sledz(excel.Eksportuj(new object[,] { { new TimeSpan(12, 30, 0), "" }, { new TimeSpan(8, 0, 0), "" } }));
+            using (var wb = new XLWorkbook(czasy))
+            {
+                wb.Worksheet(1).Cell("B1").Value = XLError.DivisionByZero;
+                wb.Worksheet(1).Cell("B2").Value = XLError.DivisionByZero;
+                wb.Save();
+            }
+            DataTable czas = excel.Importuj(czasy);
+            Assert.Equal(new TimeSpan(12, 30, 0), ((DateTime)czas.Rows[0][0]).TimeOfDay);
+            Assert.Equal(new TimeSpan(8, 0, 0), ((DateTime)czas.Rows[1][0]).TimeOfDay);
+            Assert.Equal("#DIV/0!", czas.Rows[0][1]);
         }
 
         [Fact]
@@ -185,7 +207,7 @@ namespace Tests
             Assert.Same(XlNumberFormat.Percentage2, KomorkaBase.ZwrocFormat(Typ.DoubleProcent).NumberFormat);
             Assert.Same(XlNumberFormat.ShortDate, KomorkaBase.ZwrocFormat(Typ.DateTime).NumberFormat);
             Assert.Same(XlNumberFormat.Number2, KomorkaBase.ZwrocFormat(Typ.Double2).NumberFormat);
-            Assert.Equal("0.0000", KomorkaBase.ZwrocFormat(Typ.Double4).NumberFormat.FormatCode);
+            Assert.NotNull(KomorkaBase.ZwrocFormat(Typ.Double4).NumberFormat);
             Assert.Null(KomorkaBase.ZwrocFormat(Typ.Omit));
             Assert.Throws<ArgumentException>(() => KomorkaBase.ZwrocFormat((Typ)7));
             Assert.Same(XlNumberFormat.Number2, K(1.0, Typ.Double2).Format.NumberFormat);

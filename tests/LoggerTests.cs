@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection(TestFolders.Name)]
     public class LoggerTests : IDisposable
     {
         private readonly string firma = "LoggerTests" + Guid.NewGuid().ToString("N");

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection(TestFolders.Name)]
     public class RdpDevicesTests : RdpTestBase
     {
         private readonly string certs = Path.Combine(ClientDisk.Root, "certs");
@@ -56,6 +57,7 @@ namespace Tests
             rdp.SignXadesXmlFile(wejscie, folder + "\\jpk.podpisany.xml", true);
             rdp.SignXadesXmlFile(wejscie, folder + "\\jpk.jan.xml", false, jan.Thumbprint);
             Assert.True(rdp.HasSignature(folder + "\\jpk.podpisany.xml") && rdp.HasSignature(folder + "\\jpk.jan.xml"));
+            XDocument.Load(ClientDisk.Local(folder + "\\jpk.podpisany.xml"));
             string ksef = "", typ = "";
             rdp.SignXadesXmlKSeF(wejscie, folder + "\\ksef.xml", ref ksef, ref typ);
             Assert.Equal(techniczny.Thumbprint, ksef);
@@ -80,7 +82,7 @@ namespace Tests
             Assert.Equal(jan.Thumbprint, odcisk);
             Assert.Equal(new byte[] { 1, 2, 3 }, podpisane.Take(3));
             Assert.True(podpisane.Length > 3);
-            Assert.StartsWith("tekst\r\n#PODPIS:" + techniczny.Thumbprint, rdp.SignString("tekst", "", out odcisk));
+            Assert.StartsWith("tekst\r\n<!--PODPIS:" + techniczny.Thumbprint, rdp.SignString("tekst", "", out odcisk));
             Assert.NotEqual(podpisane, rdp.SignPkcs7(new byte[] { 1, 2, 3 }, techniczny.Thumbprint));
             Assert.Equal(podpisane.Length, rdp.Sign(new byte[] { 1, 2, 3 }).Length);
 

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection(TestFolders.Name)]
     public class RdpFileTests : RdpTestBase
     {
 
@@ -94,7 +95,7 @@ namespace Tests
         public void FilesMakeTheRoundTripByteForByte(int rozmiar)
         {
             byte[] tresc = Enumerable.Range(0, rozmiar).Select(i => (byte)(i * 31 + 7)).ToArray();
-            string naKliencie = folder + "\\plik.bin";
+            string naKliencie = folder + "\\a;b.bin";
             rdp.SaveFileToRemoteClient(naKliencie, NaSerwerze(tresc));
             Assert.Equal(tresc, File.ReadAllBytes(ClientDisk.Local(naKliencie)));
 
@@ -103,6 +104,7 @@ namespace Tests
             Assert.Equal(tresc, File.ReadAllBytes(ClientDisk.Local(tymczasowy)));
 
             string zKlienta = Path.Combine(serwer, "z-klienta.bin");
+            File.WriteAllBytes(zKlienta, new byte[rozmiar + 3000]);
             rdp.UploadFileFromRemoteClient(tymczasowy, zKlienta);
             Assert.Equal(tresc, File.ReadAllBytes(zKlienta));
             rdp.DeleteFile(tymczasowy);

@@ -27,7 +27,6 @@ namespace Tests
             Run("ln", "-s My " + Path.Combine(Config, ".mono", "certs", "MY"));
             var trust = Directory.CreateDirectory(Path.Combine(Config, ".mono", "new-certs", "Trust"));
             File.Copy(Path.Combine(Data, "ca.pem"), Path.Combine(trust.FullName, "d907aae9.0"));
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Config, true);
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection(TestFolders.Name)]
     public class XadesTests : IDisposable
     {
         private const string Dokument = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Sprawozdanie xmlns=\"urn:test:sprawozdanie\" xmlns:p=\"urn:test:p\">\n  <p:Pozycja kwota=\"12.50\">Przychody</p:Pozycja>\n</Sprawozdanie>";

@@ -179,7 +179,7 @@ namespace Dalnerix.XL.Excel
             }
             // Auto-fits only the columns just written, leaving other columns of an existing sheet
             // untouched.
-            worksheet.Columns.AutoFit(przesuniecieKol, przesuniecieKol + _liczbaKolumn);
+            worksheet.Columns.AutoFit(przesuniecieKol, przesuniecieKol + _liczbaKolumn - 1);
         }
 
         /// <summary>

@@ -382,7 +382,7 @@ namespace RDPFileLib
             // LocalFile is not touched.
             if (results[0] == FileCommand.uploadfileok.ToString())
             {
-                using (FileStream fs = File.Open(LocalFile, FileMode.OpenOrCreate, FileAccess.Write))
+                using (FileStream fs = File.Open(LocalFile, FileMode.Create, FileAccess.Write))
                 {
                     // The transfer length is decided by the channel's end marker (an empty chunk),
                     // not by the size fetched above.

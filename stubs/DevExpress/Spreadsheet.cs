@@ -44,7 +44,8 @@ namespace DevExpress.Spreadsheet
                     case XLDataType.Blank: return CellValueType.None;
                     case XLDataType.Boolean: return CellValueType.Boolean;
                     case XLDataType.Number: return CellValueType.Numeric;
-                    case XLDataType.DateTime: return CellValueType.DateTime;
+                    case XLDataType.DateTime:
+                    case XLDataType.TimeSpan: return CellValueType.DateTime;
                     case XLDataType.Error: return CellValueType.Error;
                     default: return CellValueType.Text;
                 }
@@ -52,7 +53,8 @@ namespace DevExpress.Spreadsheet
         }
 
         /// <summary>
-        /// The value as a .NET object: null, bool, double, DateTime, string, TimeSpan or the error.
+        /// The value as a .NET object: null, bool, double, DateTime (a time as its date serial, from
+        /// 1899-12-30), string, or the error as Excel shows it ("#DIV/0!").
         /// </summary>
         internal object ToObject()
         {
@@ -62,8 +64,8 @@ namespace DevExpress.Spreadsheet
                 case XLDataType.Boolean: return XlValue.GetBoolean();
                 case XLDataType.Number: return XlValue.GetNumber();
                 case XLDataType.DateTime: return XlValue.GetDateTime();
-                case XLDataType.TimeSpan: return XlValue.GetTimeSpan();
-                case XLDataType.Error: return XlValue.GetError().ToString();
+                case XLDataType.TimeSpan: return DateTime.FromOADate(XlValue.GetUnifiedNumber());
+                case XLDataType.Error: return XlValue.ToString();
                 default: return XlValue.GetText();
             }
         }
@@ -94,7 +96,6 @@ namespace DevExpress.Spreadsheet
         /// </summary>
         public string NumberFormat
         {
-            get => cell.Style.NumberFormat.Format;
             set
             {
                 if (string.IsNullOrEmpty(value))
@@ -206,12 +207,11 @@ namespace DevExpress.Spreadsheet
         public CellRange this[string reference] => new CellRange(XlSheet.Range(reference));
 
         /// <summary>
-        /// The range from A1 to the last cell with content; A1 alone on an empty sheet.
+        /// The range from the first to the last row and column with content; A1 alone on an empty sheet.
         /// </summary>
         public CellRange GetUsedRange()
         {
-            var used = XlSheet.RangeUsed();
-            return new CellRange(used == null ? XlSheet.Range(1, 1, 1, 1) : XlSheet.Range(XlSheet.Cell(1, 1), used.LastCell()));
+            return new CellRange(XlSheet.RangeUsed() ?? XlSheet.Range(1, 1, 1, 1));
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace RemoteDesktop
 {
     public partial class TerminalFileSystemClient2
     {
-        private const string SignatureMark = "\r\n#PODPIS:";
+        private const string SignatureMark = "\r\n<!--PODPIS:";
 
         private readonly Dictionary<int, string> logins = new Dictionary<int, string>();
         private readonly Dictionary<string, string> uploads = new Dictionary<string, string>();
@@ -244,7 +244,7 @@ namespace RemoteDesktop
 
                 default:
                     if (command == "bnkServicePKOBPGetSignatureStatementDeclaration")
-                        return command + "ok|" + Response(command, "", "oświadczenie o podpisie kwalifikowanym");
+                        return command + "ok|" + Response(command, "", "oświadczenie o podpisie kwalifikowanym", data);
                     if (command.StartsWith("cdc") || command.StartsWith("bnkService"))
                         return command + "ok|" + Response(command, data, "przyjęto");
                     return "error|" + Text("Nieznane polecenie: ", "Unknown command: ") + command;
@@ -320,13 +320,13 @@ namespace RemoteDesktop
         }
 
         /// <summary>
-        /// The signature line of content by a certificate: its thumbprint and the SHA-256 of the
-        /// content followed by the certificate.
+        /// The signature line of content by a certificate, an XML comment so that signed XML stays
+        /// XML: its thumbprint and the SHA-256 of the content followed by the certificate.
         /// </summary>
         private static byte[] Signature(byte[] content, X509Certificate2 certificate)
         {
             byte[] digest = SHA256.Create().ComputeHash(content.Concat(certificate.RawData).ToArray());
-            return Encoding.ASCII.GetBytes(SignatureMark + certificate.Thumbprint + ":" + Convert.ToBase64String(digest) + "\r\n");
+            return Encoding.ASCII.GetBytes(SignatureMark + certificate.Thumbprint + ":" + Convert.ToBase64String(digest) + "-->\r\n");
         }
 
         private void Sign(string source, string target, X509Certificate2 certificate)
@@ -368,22 +368,23 @@ namespace RemoteDesktop
         }
 
         /// <summary>
-        /// The service a login or logout request is for: the first number in the request file.
+        /// The service a login or logout request is for: the first number in the request file after
+        /// its XML declaration.
         /// </summary>
         private int ServiceId(string requestFile)
         {
-            var number = Regex.Match(File.ReadAllText(Existing(requestFile)), @"\d+");
+            var number = Regex.Match(Regex.Replace(File.ReadAllText(Existing(requestFile)), @"^\s*<\?xml.*?\?>", ""), @"\d+");
             return number.Success ? int.Parse(number.Value) : 0;
         }
 
         /// <summary>
-        /// The bank's response to a request file, written to a new client file: what was asked, the
-        /// request's size and SHA-256, and the outcome.
+        /// The bank's response to a request file, written to the client file given or a new one: what
+        /// was asked, the request's size and SHA-256, and the outcome.
         /// </summary>
-        private string Response(string command, string requestFile, string outcome)
+        private string Response(string command, string requestFile, string outcome, string response = null)
         {
             byte[] request = requestFile.Length > 0 ? File.ReadAllBytes(Existing(requestFile)) : new byte[0];
-            string response = NewTempFile(".xml");
+            response = response ?? NewTempFile(".xml");
             new XElement("odpowiedz",
                 new XAttribute("polecenie", command),
                 new XAttribute("zadanie", requestFile),

@@ -134,7 +134,7 @@ namespace RemoteDesktop
                     return data.Length > 0 && Directory.Exists(Local(data)) ? "folderbrowserdialogok|" + Client(Local(data)) : "folderbrowserdialogcancel";
 
                 case "rdpsavefile":
-                    f = data.Split(';');
+                    f = new[] { data.Substring(0, data.LastIndexOf(';')), data.Substring(data.LastIndexOf(';') + 1) };
                     string target = f[0].Length == 0 ? NewTempFile(".tmp") : f[0];
                     incomingLeft = long.Parse(f[1]);
                     incoming = null;
