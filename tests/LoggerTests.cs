@@ -29,15 +29,15 @@ namespace Tests
         }
 
         [Fact]
-        public void TextIsLoggedWithItsTimeOnceTheFolderExists()
+        public void TextIsLoggedWithItsTimeAndTheFolderIsCreated()
         {
-            // The first write finds no folder: it creates it and logs that exception instead.
+            // The first write finds no folder: it creates it and writes the text there.
             Logger.Loguj("pierwszy");
-            Assert.True(Directory.Exists(Folder));
-            Assert.DoesNotContain("pierwszy", File.ReadAllText(Plik));
             Logger.Loguj("drugi");
-            var ostatnia = File.ReadAllLines(Plik)[File.ReadAllLines(Plik).Length - 1];
-            Assert.Matches(@"^drugi \d\d:\d\d:\d\d$", ostatnia);
+            var linie = File.ReadAllLines(Plik);
+            Assert.Equal(2, linie.Length);
+            Assert.Matches(@"^pierwszy \d\d:\d\d:\d\d$", linie[0]);
+            Assert.Matches(@"^drugi \d\d:\d\d:\d\d$", linie[1]);
         }
 
         [Fact]

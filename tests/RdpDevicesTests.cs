@@ -118,6 +118,8 @@ namespace Tests
 
             Directory.Delete(certs, true);
             Assert.False(rdp.SelectCertificate(out odcisk, out nazwa));
+            Assert.Empty(rdp.GetUserCertificates());
+            Assert.Empty(rdp.bnkServicePKOBPGetCertificatesFromCryptographicCard(0, "", false));
         }
 
         [Fact]

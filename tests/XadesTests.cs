@@ -91,6 +91,7 @@ namespace Tests
             Assert.Equal(2, podpisy.Count);
             Assert.Equal(((XmlElement)pierwszy.GetElementsByTagName("ds:Signature")[0]).GetAttribute("Id"), ((XmlElement)podpisy[0]).GetAttribute("Id"));
             Assert.Equal(2, XAdESSignature.GetSignaturesCertificates(doc).Count);
+            Assert.True(Weryfikuj(doc, (XmlElement)podpisy[1], signer));
             Assert.False(XAdESSignature.signatureExists(Wczytaj(Wejscie)));
         }
 
@@ -122,6 +123,9 @@ namespace Tests
             Assert.Equal("Nowak Anna", certyfikat.SubjectName);
             Assert.Null(certyfikat.SigningTime);
             Assert.Equal(signer.Thumbprint, certyfikat.Thumbprint);
+
+            doc.LoadXml("<Dok><ds:Signature xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"><ds:SignatureValue>AA==</ds:SignatureValue></ds:Signature></Dok>");
+            Assert.Equal("", XAdESSignature.GetSignaturesCertificates(doc).Single().SubjectName);
         }
 
         [Fact]

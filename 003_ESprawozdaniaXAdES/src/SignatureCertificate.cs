@@ -69,7 +69,7 @@ namespace ESprawozdania.XAdES
             readCertInfo();
             // Must run after readCertInfo because it reads subject. It always overwrites
             // subjectName, so the FriendlyName set there never survives. Without a
-            // ds:X509Certificate element, subject stays null and this call throws.
+            // ds:X509Certificate element, subject stays null and subjectName is empty.
             CNCert();
         }
 
@@ -124,7 +124,7 @@ namespace ESprawozdania.XAdES
         private void CNCert()
         {
             subjectName = "";
-            if (subject.Contains("CN="))
+            if (subject != null && subject.Contains("CN="))
             {
                 // Takes the text after the first "CN=" up to the next comma, or to the end when
                 // there is none; e.g. "CN=A B, O=C" gives "A B". The search is case-sensitive.

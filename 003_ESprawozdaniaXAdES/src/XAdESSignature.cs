@@ -349,13 +349,12 @@ namespace ESprawozdania.XAdES
         }
 
         /// <summary>
-        /// Signs the copy with all earlier signatures removed, then appends the new signature to
-        /// the other copy, which still holds them. Both copies must stay identical apart from those
-        /// signatures, or the digest will not match the saved file.
+        /// Signs the copy that still holds the earlier signatures, so the digest covers them as
+        /// the saved file does, then appends the new signature to that copy.
         /// </summary>
         public void signXml(X509Certificate2 x509Cert)
         {
-            this.SignXMLXadesEnveloped(documentToSign.SourceXmlDocument, x509Cert);
+            this.SignXMLXadesEnveloped(documentToSign.SignedDocument, x509Cert);
             XmlElement signatureElement = this.xadesSignedXml.GetXml();
             this.documentToSign.addNewSignature(signatureElement);
         }
@@ -430,7 +429,7 @@ namespace ESprawozdania.XAdES
             catch (Exception e)
             {
                 ESprawozdania.Wspolne.Klasy.Logger.Loguj(e);
-                throw new SignatureException("Operacja została anulowana przez użytkownika lub wystąpił błąd przy podpisywaniu.", e.InnerException);
+                throw new SignatureException("Operacja została anulowana przez użytkownika lub wystąpił błąd przy podpisywaniu.", e);
             }
         }
 
@@ -797,8 +796,8 @@ namespace ESprawozdania.XAdES
         }
 
         /// <summary>
-        /// Holds two copies of the input. SignedDocument keeps existing signatures and receives new
-        /// ones. SourceXmlDocument has every signature removed and is what gets signed.
+        /// Holds two copies of the input. SignedDocument keeps existing signatures, is what gets
+        /// signed and receives new ones. SourceXmlDocument has every signature removed.
         /// </summary>
         public class XmlDocumentInfo
         {

@@ -378,8 +378,8 @@ namespace RDPFileLib
 
             string result = this.RemoteRequestClientCommand(FileCommand.uploadfile, RemoteClientFileName);
             string[] results = result.Split(new char[] { '|' });
-            // If the client does not answer uploadfileok, the method returns silently and
-            // LocalFile is not touched.
+            // If the client does not answer uploadfileok, its reply is thrown and LocalFile is
+            // not touched.
             if (results[0] == FileCommand.uploadfileok.ToString())
             {
                 using (FileStream fs = File.Open(LocalFile, FileMode.Create, FileAccess.Write))
@@ -389,6 +389,10 @@ namespace RDPFileLib
                     this.FileDownload(fileProperties.FileSize, fs);
                     fs.Close();
                 }
+            }
+            else
+            {
+                throw new ApplicationException(result);
             }
         }
 
@@ -494,8 +498,12 @@ namespace RDPFileLib
             {
                 result = results[1];
             }
+            else
+            {
+                result = "";
+            }
 
-            // An empty second field means the client returned no id, reported as -1.
+            // An empty or missing second field means the client returned no id, reported as -1.
             if (string.IsNullOrEmpty(result))
             {
                 return -1;
@@ -530,8 +538,12 @@ namespace RDPFileLib
             {
                 result = results[1];
             }
+            else
+            {
+                result = "";
+            }
 
-            // An empty second field is reported as "not running" rather than as an error.
+            // An empty or missing second field is reported as "not running" rather than as an error.
             if (string.IsNullOrEmpty(result))
             {
                 return false;
@@ -1280,24 +1292,26 @@ namespace RDPFileLib
         private void SaveTmpFile(string channelName, string tmpNameOnServer, string content)
         {
 
-            FileStream fs = new FileStream(tmpNameOnServer, FileMode.Create);
-            if (channelName.Equals("appb"))
+            using (FileStream fs = new FileStream(tmpNameOnServer, FileMode.Create))
             {
-                for (int i = 0; i < content.Length; i += 2)
+                if (channelName.Equals("appb"))
                 {
-                    char c = (char)System.Convert.ToInt32(content.Substring(i, 2), 16);
-                    fs.WriteByte((byte)c);
+                    for (int i = 0; i < content.Length; i += 2)
+                    {
+                        char c = (char)System.Convert.ToInt32(content.Substring(i, 2), 16);
+                        fs.WriteByte((byte)c);
+                    }
                 }
-            }
-            else
-            {
-                byte[] srcBytes = System.Text.Encoding.UTF8.GetBytes(content);
-                foreach (byte convertedByte in System.Text.Encoding.Convert(System.Text.Encoding.UTF8, System.Text.Encoding.GetEncoding("windows-1250"), srcBytes))
+                else
                 {
-                    fs.WriteByte(convertedByte);
+                    byte[] srcBytes = System.Text.Encoding.UTF8.GetBytes(content);
+                    foreach (byte convertedByte in System.Text.Encoding.Convert(System.Text.Encoding.UTF8, System.Text.Encoding.GetEncoding("windows-1250"), srcBytes))
+                    {
+                        fs.WriteByte(convertedByte);
+                    }
                 }
+                fs.Close();
             }
-            fs.Close();
         }
 
         #endregion
@@ -1626,8 +1640,8 @@ namespace RDPFileLib
                 using (StreamReader xmlStream = new StreamReader(tempFileOnServer))
                 {
                     // Each entry's raw bytes are rebuilt into an X509Certificate2, and the
-                    // friendly name is set from the entry.
-                    return ((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates.Select(cert => cert.ToCertificate()).ToArray();
+                    // friendly name is set from the entry. A list with no entries reads as null.
+                    return (((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates ?? new CertificateData[0]).Select(cert => cert.ToCertificate()).ToArray();
                 }
             }
             finally
@@ -1686,11 +1700,16 @@ namespace RDPFileLib
         }
 
         /// <summary>
-        /// The reply is not checked, so a failure on the client goes unnoticed here.
+        /// On failure only the status field becomes the exception message, as in the other SAF
+        /// commands.
         /// </summary>
         public void SAFStorage(string JPKWebServiceAddress, string jpkPath)
         {
             string result = this.RemoteRequestClientCommand(FileCommand.safstorage, JPKWebServiceAddress + ";" + jpkPath);
+            if (FileCommand.safstorage.ToString() + "ok" != result.Split(new char[] { '|' })[0])
+            {
+                throw new Exception(result.Split(new char[] { '|' })[0]);
+            }
         }
 
         /// <summary>
@@ -2529,7 +2548,7 @@ namespace RDPFileLib
                 var serializer = new XmlSerializer(typeof(ListOfCertificatesData));
                 using (StreamReader xmlStream = new StreamReader(tempFileOnServer))
                 {
-                    return ((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates.Select(cert => cert.ToCertificate()).ToArray();
+                    return (((ListOfCertificatesData)serializer.Deserialize(xmlStream)).Certificates ?? new CertificateData[0]).Select(cert => cert.ToCertificate()).ToArray();
                 }
             }
             finally

@@ -54,12 +54,12 @@ namespace ESprawozdania.Wspolne.Klasy
                 // IleDniZachowacLogi, so plain text is logged even when exception logging is off.
                 File.AppendAllText(sciezkaDoPliku, tekst + " " + DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine);
             }
-            catch (DirectoryNotFoundException e)
+            catch (DirectoryNotFoundException)
             {
                 // A missing folder only shows up as an exception on the first write. After
-                // creating the folder, the exception is logged, not the original text.
+                // creating the folder, the text is written again.
                 Directory.CreateDirectory(sciezkaDoFolderu);
-                Loguj(e);
+                Loguj(tekst);
             }
         }
 

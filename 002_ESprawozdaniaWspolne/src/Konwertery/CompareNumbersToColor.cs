@@ -21,14 +21,15 @@ namespace ESprawozdania.Wspolne.Konwertery
                 // ze wzgledu na różne kultury, ktore moga miec inny separator
                 for (var i = 0; i < values.Length; i++)
                 {
-                    // decimal.TryParse here uses the current culture, so points become commas. A
+                    // decimal.TryParse here uses the Polish culture, so points become commas. A
                     // non-string value throws here and ends as black.
                     sladValues[i] = (values[i] as string).Replace('.', ',');
                     // Turns "%" into a space, which TryParse accepts as trailing whitespace, so
                     // "12,5%" parses as 12.5.
                     sladValues[i] = sladValues[i].Replace('%', ' ');
                 }
-                if (decimal.TryParse(sladValues[0], out wart1) && decimal.TryParse(sladValues[1], out wart2))
+                var polska = CultureInfo.GetCultureInfo("pl-PL");
+                if (decimal.TryParse(sladValues[0], NumberStyles.Number, polska, out wart1) && decimal.TryParse(sladValues[1], NumberStyles.Number, polska, out wart2))
                 {
                     // With no ConverterParameter a larger first value is green; any non-null
                     // parameter reverses this, so a smaller first value is green.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -55,14 +56,29 @@ namespace ESprawozdania.Wspolne.Konwertery
         }
 
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public static ImageSource ToImageSource(this System.Drawing.Icon icon)
         {
-            // Int32Rect.Empty takes the whole bitmap.
-            return Imaging.CreateBitmapSourceFromHBitmap(
-                icon.ToBitmap().GetHbitmap(),
-                IntPtr.Zero,
-                Int32Rect.Empty,
-                BitmapSizeOptions.FromEmptyOptions());
+            using (var bitmap = icon.ToBitmap())
+            {
+                IntPtr hBitmap = bitmap.GetHbitmap();
+                try
+                {
+                    // Int32Rect.Empty takes the whole bitmap.
+                    return Imaging.CreateBitmapSourceFromHBitmap(
+                        hBitmap,
+                        IntPtr.Zero,
+                        Int32Rect.Empty,
+                        BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    // The copy above no longer needs the GDI bitmap.
+                    DeleteObject(hBitmap);
+                }
+            }
         }
     }
 }

@@ -76,6 +76,8 @@ namespace ESprawozdania.Wspolne.Konwertery
                     return FinancialStatementType.Consolidated;
                 case _orgranizacjaPozarzadowa:
                     return FinancialStatementType.NonGovernmentalOrganizations;
+                case _emitent:
+                    return FinancialStatementType.Emitent;
 
                 default:
                     return DependencyProperty.UnsetValue;
