@@ -17,19 +17,19 @@ namespace ESprawozdania.Wspolne.Konwertery
             try
             {
                 decimal wart1, wart2;
-                var sladValues = new string[values.Length];
+                var wartosciTekstowe = new string[values.Length];
                 // ze wzgledu na różne kultury, ktore moga miec inny separator
                 for (var i = 0; i < values.Length; i++)
                 {
                     // decimal.TryParse here uses the Polish culture, so points become commas. A
                     // non-string value throws here and ends as black.
-                    sladValues[i] = (values[i] as string).Replace('.', ',');
+                    wartosciTekstowe[i] = (values[i] as string).Replace('.', ',');
                     // Turns "%" into a space, which TryParse accepts as trailing whitespace, so
                     // "12,5%" parses as 12.5.
-                    sladValues[i] = sladValues[i].Replace('%', ' ');
+                    wartosciTekstowe[i] = wartosciTekstowe[i].Replace('%', ' ');
                 }
                 var polska = CultureInfo.GetCultureInfo("pl-PL");
-                if (decimal.TryParse(sladValues[0], NumberStyles.Number, polska, out wart1) && decimal.TryParse(sladValues[1], NumberStyles.Number, polska, out wart2))
+                if (decimal.TryParse(wartosciTekstowe[0], NumberStyles.Number, polska, out wart1) && decimal.TryParse(wartosciTekstowe[1], NumberStyles.Number, polska, out wart2))
                 {
                     // With no ConverterParameter a larger first value is green; any non-null
                     // parameter reverses this, so a smaller first value is green.

@@ -21,12 +21,11 @@ namespace ESprawozdania.Wspolne.Konwertery
                 throw new ArgumentNullException("s");
             if (partLength <= 0)
                 throw new ArgumentException("Długość powinna być dodatnia.", "partLength");
-            char[] stab = s.ToCharArray();
             int count = 0;
             // kiedyo pojawiał sie problem ze zduplikowanymi znakami po CRLF i stąd reszta
             string wynik = "";
 
-            foreach (var ch in stab)
+            foreach (var ch in s)
             {
                 // A control character counts twice, so a CRLF counts as 4 towards the 3500 limit.
                 if (Char.IsControl(ch))

@@ -31,7 +31,7 @@ namespace ESprawozdania.Wspolne.Konwertery
             var val = (FinancialStatementStatus)value;
             // A parameter that is not an EnableModeFlag, such as plain text from XAML, falls back
             // to Buffer.
-            var mode = (EnableModeFlag)(parameter is EnableModeFlag ? (EnableModeFlag)parameter : EnableModeFlag.Buffer);
+            var mode = parameter is EnableModeFlag ? (EnableModeFlag)parameter : EnableModeFlag.Buffer;
             return Konwertuj(val, mode);
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

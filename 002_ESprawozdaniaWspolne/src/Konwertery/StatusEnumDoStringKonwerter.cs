@@ -32,9 +32,9 @@ namespace ESprawozdania.Wspolne.Konwertery
             if (value == null)
                 return "";
 
-            if (value is FinancialStatementStatus foo)
+            if (value is FinancialStatementStatus status)
             {
-                switch (foo)
+                switch (status)
                 {
                     case FinancialStatementStatus.Cancelled:
                         return _anulowane;

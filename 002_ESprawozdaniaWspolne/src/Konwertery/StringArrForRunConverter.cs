@@ -11,8 +11,8 @@ namespace ESprawozdania.Wspolne.Konwertery
             var arr = value as string[];
             // ConverterParameter holds the index as text; "2" picks the third element. Non-numeric
             // text throws.
-            var t = Int32.Parse(parameter.ToString());
-            return arr[t];
+            var indeks = Int32.Parse(parameter.ToString());
+            return arr[indeks];
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -32,9 +32,9 @@ namespace ESprawozdania.Wspolne.Konwertery
             if (value == null)
                 return "";
 
-            if (value is FinancialStatementType foo)
+            if (value is FinancialStatementType typ)
             {
-                switch (foo)
+                switch (typ)
                 {
                     case FinancialStatementType.LargeUnit:
                         return _jednostkaDuza;

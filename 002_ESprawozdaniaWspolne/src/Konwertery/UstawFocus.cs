@@ -36,6 +36,6 @@ namespace ESprawozdania.Wspolne.Konwertery
         AllExceptCancelled = Buffer | Approved | Signing | Signed | Submitted,
         AllExceptApprovedSigningSignedSubmittedCancelled = Buffer,
         AllExceptCancelledSubmitted = Buffer | Approved | Signing | Signed,
-        AllExceptSubmitted = 0b_0010_1111,
+        AllExceptSubmitted = Buffer | Approved | Signing | Signed | Cancelled,
     }
 }
