@@ -278,7 +278,7 @@ namespace Dalnerix.XL.Excel
             for (int i = 0; i < symbolKolumny.Length; i++)
             {
                 indeksKolumny *= 26;
-                indeksKolumny += (symbolKolumny[i] - ((int)'A') + 1);
+                indeksKolumny += (symbolKolumny[i] - 'A' + 1);
             }
             return indeksKolumny - 1;
         }
@@ -403,8 +403,8 @@ namespace Dalnerix.XL.Excel
 
         private void OdczytajRozmiaryEksportowanychDanych<T>(T[,] dane)
         {
-            _liczbaWierszy = (int)dane.GetLength(0);
-            _liczbaKolumn = (int)dane.GetLength(1);
+            _liczbaWierszy = dane.GetLength(0);
+            _liczbaKolumn = dane.GetLength(1);
         }
     }
 }
