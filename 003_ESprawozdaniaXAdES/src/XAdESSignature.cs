@@ -204,12 +204,12 @@ namespace ESprawozdania.XAdES
         /// object. An empty thumbprint opens the picker and the chosen thumbprint is written back
         /// through the ref parameter. The thumbprint must not be null.
         /// </summary>
-        public static SBX509.TElX509Certificate SelectCertificate(ref String thumbfingerpr, IntPtr hWnd = default(IntPtr))
+        public static SBX509.TElX509Certificate SelectCertificate(ref String thumbprint, IntPtr hWnd = default(IntPtr))
         {
             // If the picker is cancelled, GetSignerCertificate returns null and reading Thumbprint
             // throws.
-            if (thumbfingerpr.Length == 0)
-                thumbfingerpr = GetSignerCertificate(hWnd).Thumbprint;
+            if (thumbprint.Length == 0)
+                thumbprint = GetSignerCertificate(hWnd).Thumbprint;
 
             TElX509Certificate result = new TElX509Certificate();
             TElWinCertStorage certStorage = new TElWinCertStorage();
@@ -233,10 +233,10 @@ namespace ESprawozdania.XAdES
                 store.Open(OpenFlags.ReadOnly);
                 // validOnly is false, so a certificate matches on thumbprint alone, whatever its
                 // validity.
-                X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbfingerpr, false);
+                X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
 
                 if (certificates.Count == 0)
-                    throw new Exception("Na komputerze nie znaleziono poprawnego certyfikatu o odcisku palca: " + thumbfingerpr + ". Zainstaluj certyfikat i sprawdź jego poprawność.");
+                    throw new Exception("Na komputerze nie znaleziono poprawnego certyfikatu o odcisku palca: " + thumbprint + ". Zainstaluj certyfikat i sprawdź jego poprawność.");
 
                 // When several certificates match, the first one is used.
                 certificate = certificates[0];
@@ -549,37 +549,36 @@ namespace ESprawozdania.XAdES
 
         private void replaceXadesObjectReference()
         {
-            Reference firstPath = new Reference();
+            Reference lastReference = new Reference();
 
-            // Leaves firstPath holding the last reference. On an empty collection it stays the
+            // Leaves lastReference holding the last reference. On an empty collection it stays the
             // blank Reference created above.
-            foreach (Reference path in xadesSignedXml.SignedInfo.References)
+            foreach (Reference reference in xadesSignedXml.SignedInfo.References)
             {
-                firstPath = path;
+                lastReference = reference;
             }
 
             // Copies the Id and Uri and adds the Type that marks the reference as pointing at the
             // SignedProperties element, hashed with SHA-256.
-            var secondPath = new Reference("")
+            var signedPropertiesReference = new Reference("")
             {
-                Id = firstPath.Id,
+                Id = lastReference.Id,
                 DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256",
                 Type = "http://uri.etsi.org/01903#SignedProperties",
-                Uri = firstPath.Uri
+                Uri = lastReference.Uri
             };
 
             // Index 1 has to be the last reference added. This holds only while addSignedInfo puts
             // exactly one reference at index 0.
             xadesSignedXml.SignedInfo.References.RemoveAt(1);
-            xadesSignedXml.AddReference(secondPath);
+            xadesSignedXml.AddReference(signedPropertiesReference);
         }
 
         private byte[] HashSHA256(byte[] bytes)
         {
             using (var sha256 = new SHA256CryptoServiceProvider())
             {
-                byte[] result = sha256.ComputeHash(bytes);
-                return result;
+                return sha256.ComputeHash(bytes);
             }
         }
 
@@ -645,70 +644,70 @@ namespace ESprawozdania.XAdES
         //Podpisywanie z wykorzystaniem klasy SignedXml z frameworka.
         public static XmlDocument signDocument(string fileToSign)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(fileToSign);
-            xAdEWSignature.signXml();
-            return xAdEWSignature.getSignedDocument();
+            XAdESSignature xadesSignature = new XAdESSignature(fileToSign);
+            xadesSignature.signXml();
+            return xadesSignature.getSignedDocument();
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static XmlDocument signDocumentMSXades(string fileToSign, X509Certificate2 x509Cert)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(fileToSign);
-            xAdEWSignature.signXml(x509Cert);
-            return xAdEWSignature.getSignedDocument();
+            XAdESSignature xadesSignature = new XAdESSignature(fileToSign);
+            xadesSignature.signXml(x509Cert);
+            return xadesSignature.getSignedDocument();
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static void signDocumentMSXades(string fileToSign, string saveToFile, X509Certificate2 x509Cert)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(fileToSign);
-            xAdEWSignature.signXml(x509Cert);
+            XAdESSignature xadesSignature = new XAdESSignature(fileToSign);
+            xadesSignature.signXml(x509Cert);
             // An empty path signs without saving. A null path throws.
             if (!saveToFile.Equals(""))
-                xAdEWSignature.saveToFile(saveToFile);
+                xadesSignature.saveToFile(saveToFile);
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static XmlDocument signDocumentMSXades(XmlDocument xmlDocument)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(xmlDocument);
-            xAdEWSignature.signXml();
-            return xAdEWSignature.getSignedDocument();
+            XAdESSignature xadesSignature = new XAdESSignature(xmlDocument);
+            xadesSignature.signXml();
+            return xadesSignature.getSignedDocument();
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static XmlDocument signDocumentMSXades(XmlDocument xmlDocument, X509Certificate2 x509Cert)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(xmlDocument);
-            xAdEWSignature.signXml(x509Cert);
-            return xAdEWSignature.getSignedDocument();
+            XAdESSignature xadesSignature = new XAdESSignature(xmlDocument);
+            xadesSignature.signXml(x509Cert);
+            return xadesSignature.getSignedDocument();
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static void signDocumentMSXades(XmlDocument xmlDocument, string saveToFile, X509Certificate2 x509Cert)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(xmlDocument);
-            xAdEWSignature.signXml(x509Cert);
+            XAdESSignature xadesSignature = new XAdESSignature(xmlDocument);
+            xadesSignature.signXml(x509Cert);
             if (!saveToFile.Equals(""))
-                xAdEWSignature.saveToFile(saveToFile);
+                xadesSignature.saveToFile(saveToFile);
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static void signDocumentMSXades(XmlDocument xmlDocument, string saveToFile)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(xmlDocument);
-            xAdEWSignature.signXml();
+            XAdESSignature xadesSignature = new XAdESSignature(xmlDocument);
+            xadesSignature.signXml();
             if (!saveToFile.Equals(""))
-                xAdEWSignature.saveToFile(saveToFile);
+                xadesSignature.saveToFile(saveToFile);
         }
 
         //Podpisywanie z wykorzystaniem funkcji z biblioteki Microsoft.Xades
         public static void signDocumentMSXades(string fileToSign, string saveToFile)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(fileToSign);
-            xAdEWSignature.signXml();
+            XAdESSignature xadesSignature = new XAdESSignature(fileToSign);
+            xadesSignature.signXml();
             if (!saveToFile.Equals(""))
-                xAdEWSignature.saveToFile(saveToFile);
+                xadesSignature.saveToFile(saveToFile);
         }
 
         /// <summary>
@@ -717,8 +716,8 @@ namespace ESprawozdania.XAdES
         /// </summary>
         public static bool signatureExists(XmlDocument xmlDocument)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(xmlDocument);
-            if (xAdEWSignature.documentToSign.SignaturesCertificates.Count > 0)
+            XAdESSignature xadesSignature = new XAdESSignature(xmlDocument);
+            if (xadesSignature.documentToSign.SignaturesCertificates.Count > 0)
                 return true;
             else
                 return false;
@@ -735,8 +734,7 @@ namespace ESprawozdania.XAdES
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             // OpenExistingOnly means the store must already exist; the call does not create it.
             store.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Collection temp = store.Certificates;
-            X509Certificate2Collection coll = temp.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection coll = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
 
             X509Certificate2Collection result = X509Certificate2UI.SelectFromCollection(coll, "Wybierz certyfikat podpisu",
                                                                                         "Wybierz certyfikat podpisu",
@@ -758,14 +756,14 @@ namespace ESprawozdania.XAdES
 
         public static List<SignatureCertificate> GetSignaturesCertificates(XmlDocument xmlDocument)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(xmlDocument);
-            return xAdEWSignature.DocumentToSign.SignaturesCertificates;
+            XAdESSignature xadesSignature = new XAdESSignature(xmlDocument);
+            return xadesSignature.DocumentToSign.SignaturesCertificates;
         }
 
         public static List<SignatureCertificate> GetSignaturesCertificates(string fileName)
         {
-            XAdESSignature xAdEWSignature = new XAdESSignature(fileName);
-            return xAdEWSignature.DocumentToSign.SignaturesCertificates;
+            XAdESSignature xadesSignature = new XAdESSignature(fileName);
+            return xadesSignature.DocumentToSign.SignaturesCertificates;
         }
 
         /// <summary>
@@ -773,7 +771,7 @@ namespace ESprawozdania.XAdES
         /// </summary>
         public static void PodpiszSBB(string[] args)
         {
-            if ((args).Length < 2)
+            if (args.Length < 2)
             {
                 throw new Exception("Nie podano ścieżki do pliku źródłowego lub docelowego.");
             }
@@ -781,7 +779,7 @@ namespace ESprawozdania.XAdES
             string thumbprint = "";
             string fileToSign = args[0];
             string saveToFile = args[1];
-            if ((args).Length == 3)
+            if (args.Length == 3)
                 thumbprint = args[2];
 
             try
