@@ -16,7 +16,7 @@ namespace DVCCommunicationServer
 		/// </summary>
 		public unsafe void DVCCommunicationSetCLSID(string CLSID)
 		{
-			fu();
+			CloseChannel();
 			_CLSID = CLSID;
 			uint channel = WtsApi32.WTSVirtualChannelOpenEx(WtsApi32.WTS_CURRENT_SESSION, CLSID, WtsApi32.WTS_CHANNEL_OPTION_DYNAMIC);
 			if (channel == 0)

@@ -57,19 +57,17 @@ namespace DVCCommunicationServer
 
 		private string _CLSID;
 
-		private unsafe void fu()
+		private unsafe void CloseChannel()
 		{
-			DVCSenderReader* t;
 			// Does nothing when DVC is already null, so repeated disposal never frees the same
 			// memory twice.
-			if ((t = DVC) != null)
+			if (DVC != null)
 			{
-				uint x;
-				// The first int of the object holds the channel handle; it is closed only when
-				// nonzero and then zeroed before the object is freed.
-				if ((x = (uint)*(int*)t) != 0)
-					Module1.CloseHandle(x);
-				*(int*)t = 0;
+				// The channel handle is closed only when nonzero and then zeroed before the object
+				// is freed.
+				if (DVC->Channel != 0)
+					Module1.CloseHandle((uint)DVC->Channel);
+				DVC->Channel = 0;
 				Module1.delete(DVC);
 			}
 			// Clearing the pointer after deletion keeps later calls from touching freed memory.
@@ -91,11 +89,11 @@ namespace DVCCommunicationServer
 		#endregion
 
 		#region IDisposable implementation
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			// Native memory is released only on explicit disposal; with false nothing is freed.
-			if(t)
-				fu();
+			if(disposing)
+				CloseChannel();
 		}
 		
 		///<summary>

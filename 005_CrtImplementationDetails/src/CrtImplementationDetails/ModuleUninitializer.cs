@@ -13,14 +13,14 @@ namespace CrtImplementationDetails
 		[SecuritySafeCritical]
 		internal void AddHandler(EventHandler handler)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				// The lock is taken inside the try so the finally can release it only if the flag
 				// shows it was acquired.
-				Monitor.Enter(@lock, ref flag);
+				Monitor.Enter(@lock, ref lockTaken);
 				// Preparing the delegate ahead of time lets it run during unload without needing
 				// fresh compilation.
 				RuntimeHelpers.PrepareDelegate(handler);
@@ -28,7 +28,7 @@ namespace CrtImplementationDetails
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(@lock);
 				}
@@ -60,27 +60,25 @@ namespace CrtImplementationDetails
 		[PrePrepareMethod, SecurityCritical]
 		private void SingletonDomainUnload(object source, EventArgs arguments)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				Monitor.Enter(@lock, ref flag);
+				Monitor.Enter(@lock, ref lockTaken);
 				// Stack enumerates from the top, so handlers run in reverse order of registration.
 				IEnumerator enumerator = base.GetEnumerator();
 				try
 				{
 					while (enumerator.MoveNext())
 					{
-						MulticastDelegate multicastDelegate = (MulticastDelegate)enumerator.Current;
-						((EventHandler)multicastDelegate).Invoke(source, arguments);
+						((EventHandler)enumerator.Current).Invoke(source, arguments);
 					}
 				}
 				finally
 				{
-					IEnumerator enumerator2 = enumerator;
-					IDisposable disposable;
-					if ((disposable = (enumerator2 as IDisposable)) != null)
+					IDisposable disposable = enumerator as IDisposable;
+					if (disposable != null)
 					{
 						disposable.Dispose();
 					}
@@ -88,7 +86,7 @@ namespace CrtImplementationDetails
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(@lock);
 				}
