@@ -33,7 +33,7 @@ namespace RDPFileLib
         /// Per-instance flag: the language handshake in RemoteRequestClientCommand runs once per
         /// RDPFile object, not once per process.
         /// </summary>
-        private bool sinitedinreq = false;
+        private bool languageSent = false;
 
         #endregion
 
@@ -314,7 +314,7 @@ namespace RDPFileLib
 
                 // A fresh GUID name, so concurrent calls on the same server do not collide in the
                 // temp folder.
-                var newServerTempFile = Path.Combine(Path.GetTempPath(), (Guid.NewGuid()).ToString() + ".tmp");
+                var newServerTempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".tmp");
 
                 this.UploadFileFromRemoteClient(FileName_xmlFileOnClient, newServerTempFile);
 
@@ -836,16 +836,16 @@ namespace RDPFileLib
         public byte[] Sign(byte[] toSign, string fingerPrint, out string signedFingerPrint)
         {
             //wrzucenie na klienta
-            string tmpNameOnClient = Path.GetTempFileName();
-            FileStream f = new FileStream(tmpNameOnClient, FileMode.Create);
+            string tmpNameOnServer = Path.GetTempFileName();
+            FileStream f = new FileStream(tmpNameOnServer, FileMode.Create);
             f.Write(toSign, 0, toSign.Length);
             f.Close();
             f.Dispose();
 
             string tempfileOnClient = "";
-            SaveTempFileToRemoteClient(out tempfileOnClient, tmpNameOnClient);
+            SaveTempFileToRemoteClient(out tempfileOnClient, tmpNameOnServer);
             // The server copy is removed as soon as the client has its copy.
-            new FileInfo(tmpNameOnClient).Delete();
+            new FileInfo(tmpNameOnServer).Delete();
 
             signedFingerPrint = "";
             // On a signing failure only the client copy has to be removed, because the server copy
@@ -861,17 +861,17 @@ namespace RDPFileLib
             }
 
             //sciagniecie podpisanego
-            tmpNameOnClient = Path.GetTempFileName();
-            this.UploadFileFromRemoteClient(tempfileOnClient, tmpNameOnClient);
+            tmpNameOnServer = Path.GetTempFileName();
+            this.UploadFileFromRemoteClient(tempfileOnClient, tmpNameOnServer);
             this.DeleteFile(tempfileOnClient);
 
-            f = new FileStream(tmpNameOnClient, FileMode.Open);
+            f = new FileStream(tmpNameOnServer, FileMode.Open);
             byte[] data = new byte[f.Length];
             f.Read(data, 0, (int)f.Length);
             f.Close();
             f.Dispose();
 
-            new FileInfo(tmpNameOnClient).Delete();
+            new FileInfo(tmpNameOnServer).Delete();
             return data;
         }
 
@@ -883,8 +883,8 @@ namespace RDPFileLib
         public byte[] SignPkcs7(byte[] toSign, string fingerPrint)
         {
             //wrzucenie na klienta
-            string tmpNameOnClient = Path.GetTempFileName();
-            FileStream f = new FileStream(tmpNameOnClient, FileMode.Create);
+            string tmpNameOnServer = Path.GetTempFileName();
+            FileStream f = new FileStream(tmpNameOnServer, FileMode.Create);
             f.Write(toSign, 0, toSign.Length);
             f.Close();
             f.Dispose();
@@ -892,9 +892,9 @@ namespace RDPFileLib
             string tempfileOnClient = "";
 
 
-            SaveTempFileToRemoteClient(out tempfileOnClient, tmpNameOnClient);
+            SaveTempFileToRemoteClient(out tempfileOnClient, tmpNameOnServer);
 
-            new FileInfo(tmpNameOnClient).Delete();
+            new FileInfo(tmpNameOnServer).Delete();
 
             try
             {
@@ -907,17 +907,17 @@ namespace RDPFileLib
             }
 
             //sciagniecie podpisanego
-            tmpNameOnClient = Path.GetTempFileName();
-            this.UploadFileFromRemoteClient(tempfileOnClient, tmpNameOnClient);
+            tmpNameOnServer = Path.GetTempFileName();
+            this.UploadFileFromRemoteClient(tempfileOnClient, tmpNameOnServer);
             this.DeleteFile(tempfileOnClient);
 
-            f = new FileStream(tmpNameOnClient, FileMode.Open);
+            f = new FileStream(tmpNameOnServer, FileMode.Open);
             byte[] data = new byte[f.Length];
             f.Read(data, 0, (int)f.Length);
             f.Close();
             f.Dispose();
 
-            new FileInfo(tmpNameOnClient).Delete();
+            new FileInfo(tmpNameOnServer).Delete();
             return data;
         }
 
@@ -1050,16 +1050,16 @@ namespace RDPFileLib
         /// </summary>
         public byte[] Sign(byte[] toSign)
         {
-            string dump;
-            string signed;
-            // dump receives the thumbprint and is what gets passed to the signer; the certificate
-            // name in signed is overwritten by the signing call.
-            if (!this.SelectCertificate(out dump, out signed))
+            string thumbprint;
+            string certName;
+            // The chosen thumbprint is what gets passed to the signer; the certificate name in
+            // certName is overwritten by the signing call.
+            if (!this.SelectCertificate(out thumbprint, out certName))
             {
                 throw new ApplicationException(Resources.Nie_wybrano_certyfikatu_do_podpisu);
             }
             else
-                return this.Sign(toSign, dump, out signed);
+                return this.Sign(toSign, thumbprint, out certName);
         }
 
 
@@ -1116,8 +1116,7 @@ namespace RDPFileLib
         {
             // Payload "onePageFlag;format;fileName". Only the file-name part of fileName is sent;
             // the directory stays on the server side.
-            int opop = onlyOnePage ? 1 : 0;
-            string result = this.RemoteRequestClientCommand(FileCommand.scan, opop.ToString() + ";" + imageFormat + ";" + Path.GetFileName(fileName));
+            string result = this.RemoteRequestClientCommand(FileCommand.scan, (onlyOnePage ? 1 : 0).ToString() + ";" + imageFormat + ";" + Path.GetFileName(fileName));
 
             string[] results = result.Split(new char[] { '|' });
 
@@ -1132,8 +1131,7 @@ namespace RDPFileLib
             }
             // On success the ref parameter is replaced by the client-side path of the scanned
             // file.
-            string cnm = results[1];
-            fileName = cnm;
+            fileName = results[1];
             return true;
         }
 
@@ -1150,9 +1148,9 @@ namespace RDPFileLib
         /// </summary>
         private string RemoteRequestClientCommand(FileCommand cmd, string data = "")
         {
-            if (!sinitedinreq)
+            if (!languageSent)
             {
-                sinitedinreq = true;
+                languageSent = true;
 
                 string LCID = Thread.CurrentThread.CurrentUICulture.LCID.ToString();
                 string result = this.RemoteRequestClientCommand(FileCommand.setlanguage, LCID);
@@ -1298,8 +1296,7 @@ namespace RDPFileLib
                 {
                     for (int i = 0; i < content.Length; i += 2)
                     {
-                        char c = (char)System.Convert.ToInt32(content.Substring(i, 2), 16);
-                        fs.WriteByte((byte)c);
+                        fs.WriteByte((byte)System.Convert.ToInt32(content.Substring(i, 2), 16));
                     }
                 }
                 else
@@ -1767,14 +1764,14 @@ namespace RDPFileLib
         /// </summary>
         public string SAFStorageUploadFiles(string[] fileToUpload, string docType, string apiVersion, byte[] PublicKey)
         {
-            XElement fileXmlToSen = new XElement("fileToUpload");
+            XElement fileXmlToSend = new XElement("fileToUpload");
             foreach (string _fileToUpload in fileToUpload)
             {
-                fileXmlToSen.Add(new XElement("file", _fileToUpload));
+                fileXmlToSend.Add(new XElement("file", _fileToUpload));
             }
 
             XElement infoXml = new XElement("info",
-                fileXmlToSen,
+                fileXmlToSend,
                 new XElement("docType", docType),
                 new XElement("apiVersion", apiVersion),
                 new XElement("PublicKey", Convert.ToBase64String(PublicKey)));
@@ -1835,8 +1832,7 @@ namespace RDPFileLib
             var tempFileOnClientArr = new List<string>();
             foreach (var data in dataArray)
             {
-                Guid tempGuidD = Guid.NewGuid();
-                string tempGuidDStr = tempGuidD.ToString();
+                string tempGuidDStr = Guid.NewGuid().ToString();
                 string tempFileOnServerD = Path.Combine(Path.GetTempPath(), tempGuidDStr + ".arg");
                 string tempFileOnClientD = null;
                 using (FileStream fs = File.Open(tempFileOnServerD, FileMode.OpenOrCreate, FileAccess.Write))
@@ -1851,14 +1847,14 @@ namespace RDPFileLib
                 tempFileOnClientArr.Add(tempFileOnClientD);
             }
 
-            XElement fileXmlToSen = new XElement("fileToUpload");
-            foreach (string _tempFileOnClientArr in tempFileOnClientArr)
+            XElement fileXmlToSend = new XElement("fileToUpload");
+            foreach (string fileOnClient in tempFileOnClientArr)
             {
-                fileXmlToSen.Add(new XElement("file", _tempFileOnClientArr));
+                fileXmlToSend.Add(new XElement("file", fileOnClient));
             }
 
             XElement infoXml = new XElement("info",
-                fileXmlToSen,
+                fileXmlToSend,
                 new XElement("docType", docType),
                 new XElement("apiVersion", apiVersion),
                 new XElement("PublicKey", Convert.ToBase64String(PublicKey)));
@@ -1922,8 +1918,7 @@ namespace RDPFileLib
             var tempFileOnClientArr = new List<string>();
             foreach (var data in dataArray)
             {
-                Guid tempGuidD = Guid.NewGuid();
-                string tempGuidDStr = tempGuidD.ToString();
+                string tempGuidDStr = Guid.NewGuid().ToString();
                 string tempFileOnServerD = Path.Combine(Path.GetTempPath(), tempGuidDStr + ".arg");
                 string tempFileOnClientD = null;
                 using (FileStream fs = File.Open(tempFileOnServerD, FileMode.OpenOrCreate, FileAccess.Write))
@@ -1938,14 +1933,14 @@ namespace RDPFileLib
                 tempFileOnClientArr.Add(tempFileOnClientD);
             }
 
-            XElement fileXmlToSen = new XElement("fileToUpload");
-            foreach (string _tempFileOnClientArr in tempFileOnClientArr)
+            XElement fileXmlToSend = new XElement("fileToUpload");
+            foreach (string fileOnClient in tempFileOnClientArr)
             {
-                fileXmlToSen.Add(new XElement("file", _tempFileOnClientArr));
+                fileXmlToSend.Add(new XElement("file", fileOnClient));
             }
 
             XElement infoXml = new XElement("info",
-                fileXmlToSen,
+                fileXmlToSend,
                 new XElement("docType", docType),
                 new XElement("apiVersion", apiVersion),
                 new XElement("PublicKey", Convert.ToBase64String(PublicKey)));
@@ -2106,14 +2101,14 @@ namespace RDPFileLib
             // Root name "fileContentToUpload" (not "fileToUpload") tells the client that the files
             // hold the content to send. AuthData is added as Base64; an empty array gives an empty
             // element.
-            XElement fileXmlToSen = new XElement("fileContentToUpload");
-            foreach (string _tempFileOnClientArr in tempFileOnClientArr)
+            XElement fileXmlToSend = new XElement("fileContentToUpload");
+            foreach (string fileOnClient in tempFileOnClientArr)
             {
-                fileXmlToSen.Add(new XElement("file", _tempFileOnClientArr));
+                fileXmlToSend.Add(new XElement("file", fileOnClient));
             }
 
             XElement infoXml = new XElement("info",
-                fileXmlToSen,
+                fileXmlToSend,
                 new XElement("docType", docType),
                 new XElement("apiVersion", apiVersion),
                 new XElement("PublicKey", Convert.ToBase64String(PublicKey)),
@@ -2176,8 +2171,7 @@ namespace RDPFileLib
             var tempFileOnClientArr = new List<string>();
             foreach (var content in filesContentToUpload)
             {
-                Guid tempGuidD = Guid.NewGuid();
-                string tempGuidDStr = tempGuidD.ToString();
+                string tempGuidDStr = Guid.NewGuid().ToString();
                 string tempFileOnServerD = Path.Combine(Path.GetTempPath(), tempGuidDStr + ".arg");
                 string tempFileOnClientD = null;
                 using (FileStream fs = File.Open(tempFileOnServerD, FileMode.OpenOrCreate, FileAccess.Write))
@@ -2191,14 +2185,14 @@ namespace RDPFileLib
                 tempFileOnClientArr.Add(tempFileOnClientD);
             }
 
-            XElement fileXmlToSen = new XElement("fileContentToUpload");
-            foreach (string _tempFileOnClientArr in tempFileOnClientArr)
+            XElement fileXmlToSend = new XElement("fileContentToUpload");
+            foreach (string fileOnClient in tempFileOnClientArr)
             {
-                fileXmlToSen.Add(new XElement("file", _tempFileOnClientArr));
+                fileXmlToSend.Add(new XElement("file", fileOnClient));
             }
 
             XElement infoXml = new XElement("info",
-                fileXmlToSen,
+                fileXmlToSend,
                 new XElement("docType", docType),
                 new XElement("apiVersion", apiVersion),
                 new XElement("PublicKey", Convert.ToBase64String(PublicKey)),
@@ -2286,8 +2280,7 @@ namespace RDPFileLib
             var tempFileOnClientArr = new List<string>();
             foreach (var fileName in fileArr)
             {
-                Guid tempGuidD = Guid.NewGuid();
-                string tempGuidDStr = tempGuidD.ToString();
+                string tempGuidDStr = Guid.NewGuid().ToString();
                 string tempFileOnServerD = Path.Combine(Path.GetTempPath(), tempGuidDStr + ".arg");
                 string tempFileOnClientD = null;
                 using (FileStream fs = File.Open(tempFileOnServerD, FileMode.OpenOrCreate, FileAccess.Write))
@@ -2302,14 +2295,14 @@ namespace RDPFileLib
                 tempFileOnClientArr.Add(tempFileOnClientD);
             }
 
-            XElement fileXmlToSen = new XElement("fileToUpload");
-            foreach (string _tempFileOnClientArr in tempFileOnClientArr)
+            XElement fileXmlToSend = new XElement("fileToUpload");
+            foreach (string fileOnClient in tempFileOnClientArr)
             {
-                fileXmlToSen.Add(new XElement("file", _tempFileOnClientArr));
+                fileXmlToSend.Add(new XElement("file", fileOnClient));
             }
 
             XElement infoXml = new XElement("info",
-                fileXmlToSen
+                fileXmlToSend
                 );
 
             Guid tempGuid1 = Guid.NewGuid();
@@ -2490,10 +2483,10 @@ namespace RDPFileLib
             string activeAccounts = results2[0];
             string vatInACTNumbers = results2[1];
 
-            string serverFilePath = results2[2];
+            string clientFilePath = results2[2];
 
-            this.UploadFileFromRemoteClient(serverFilePath, localServerFilePath);
-            this.DeleteFile(serverFilePath);
+            this.UploadFileFromRemoteClient(clientFilePath, localServerFilePath);
+            this.DeleteFile(clientFilePath);
 
             return activeAccounts + ";" + vatInACTNumbers;
         }
@@ -2597,7 +2590,7 @@ namespace RDPFileLib
             outThumbprint = data[0];
             var FileName_EXSignature = data[1];
 
-            var newServerTempFile = Path.Combine(Path.GetTempPath(), (Guid.NewGuid()).ToString() + ".tmp");
+            var newServerTempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".tmp");
 
             this.UploadFileFromRemoteClient(FileName_EXSignature, newServerTempFile);
             this.DeleteFile(FileName_EXSignature);
